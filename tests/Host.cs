@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using BepInEx;
-using RenneNor;
 using UnityEngine;
 using Xunit;
 
