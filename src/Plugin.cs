@@ -182,8 +182,8 @@ namespace RenneNor
                 var trimmed = line.Trim();
                 if (trimmed.Length == 0 || trimmed.StartsWith("#") || trimmed.StartsWith("//")) continue;
                 var fields = trimmed.Split('|').Select(field => field.Trim()).ToArray();
-                // The two-field form is the only short form accepted; any other count other than
-                // eight is rejected below.
+                // The two-field form is the only short form accepted; any count other than eight
+                // is rejected below.
                 if (fields.Length == 2 && fields[1].Equals("Disabled", StringComparison.OrdinalIgnoreCase))
                 {
                     // The unused fields take placeholder values; Disabled ignores them.
@@ -316,8 +316,6 @@ namespace RenneNor
                 var mobName = __instance.gameObject.name.Replace("(Clone)", string.Empty).Trim();
                 if (!_effectiveRules.Any(rule => rule.MobPrefab.Equals(mobName, StringComparison.OrdinalIgnoreCase))) return;
 
-                // Swap in a copy of the component's Drop entries for this generation call;
-                // the original list is restored afterwards.
                 __state = __instance.m_drops;
                 // Swap in a per-call copy so rule edits never touch the component's own Drop
                 // objects, which may be shared with the prefab; without the copy, Edit and Remove
